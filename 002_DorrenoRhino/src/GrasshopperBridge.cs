@@ -1468,8 +1468,8 @@ namespace Dorreno.Rhino
             JArray inputSpecs,
             JArray outputSpecs)
         {
-            ConfigureScriptParamSide(comp, GH_VarParamSide.input, inputSpecs);
-            ConfigureScriptParamSide(comp, GH_VarParamSide.output, outputSpecs);
+            ConfigureScriptParamSide(comp, GH_VarParamSide.Input, inputSpecs);
+            ConfigureScriptParamSide(comp, GH_VarParamSide.Output, outputSpecs);
         }
 
         private static void ConfigureScriptParamSide(
@@ -1553,18 +1553,18 @@ namespace Dorreno.Rhino
 
         private static GH_ParameterSide ToParameterSide(GH_VarParamSide side)
         {
-            return side == GH_VarParamSide.output ? GH_ParameterSide.Output : GH_ParameterSide.Input;
+            return side == GH_VarParamSide.Output ? GH_ParameterSide.Output : GH_ParameterSide.Input;
         }
 
         private static IList<IGH_Param> GetParamList(IGH_Component comp, GH_VarParamSide side)
         {
-            return side == GH_VarParamSide.output ? comp.Params.Output : comp.Params.Input;
+            return side == GH_VarParamSide.Output ? comp.Params.Output : comp.Params.Input;
         }
 
         private static List<IGH_Param> GetUserScriptParams(IGH_Component comp, GH_VarParamSide side)
         {
             var all = GetParamList(comp, side);
-            return side == GH_VarParamSide.output
+            return side == GH_VarParamSide.Output
                 ? all.Where(p => !IsStandardOutputParam(p)).ToList()
                 : all.Where(p => !IsScriptSourceParam(p)).ToList();
         }
@@ -1584,7 +1584,7 @@ namespace Dorreno.Rhino
             IGH_Param param,
             int index)
         {
-            if (side == GH_VarParamSide.output)
+            if (side == GH_VarParamSide.Output)
             {
                 comp.Params.RegisterOutputParam(param, index);
             }
@@ -1596,7 +1596,7 @@ namespace Dorreno.Rhino
 
         private static void UnregisterParam(IGH_Component comp, GH_VarParamSide side, IGH_Param param)
         {
-            if (side == GH_VarParamSide.output)
+            if (side == GH_VarParamSide.Output)
             {
                 comp.Params.UnregisterOutputParameter(param, true);
             }
@@ -1628,7 +1628,7 @@ namespace Dorreno.Rhino
                 param.Description = description;
             }
 
-            if (side == GH_VarParamSide.input)
+            if (side == GH_VarParamSide.Input)
             {
                 // Inputs default to optional when the spec omits the flag.
                 param.Optional = spec.Value<bool?>("optional") ?? true;

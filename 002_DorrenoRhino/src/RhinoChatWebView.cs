@@ -9,7 +9,6 @@ using System.Net;
 using System.Linq;
 using System.Threading.Tasks;
 using Dorreno.Rhino.Utils;
-using Dorreno.Rhino.Grasshopper;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.IO;
@@ -1161,8 +1160,7 @@ namespace Dorreno.Rhino
         private static string[] AllCommandNames()
         {
             string[] canonical = global::Rhino.Commands.Command.GetCommandNames(true, false) ?? new string[0];
-            var aliasList = global::Rhino.ApplicationSettings.CommandAliasList;
-            string[] aliases = aliasList.GetNames() ?? new string[0];
+            string[] aliases = global::Rhino.ApplicationSettings.CommandAliasList.GetNames() ?? new string[0];
             return canonical.Concat(aliases).ToArray();
         }
 
@@ -2288,7 +2286,7 @@ namespace Dorreno.Rhino
             try
             {
                 JObject request = JObject.Parse(jsonData);
-                JObject response = GrasshopperBridge.HandleRequest(request);
+                object response = GrasshopperBridge.HandleRequest(request);
 
                 string escapedResponse = JsonConvert.SerializeObject(response);
                 SendScriptToJS(

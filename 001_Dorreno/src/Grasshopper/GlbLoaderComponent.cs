@@ -959,9 +959,9 @@ namespace Dorreno.Grasshopper
             var indicesOpt = indicesAccessor?.AsIndicesArray();
             // Unindexed primitives are rejected as well. A draw needs a non-zero index count that
             // is a multiple of 3.
-            if (!indicesOpt.HasValue || indicesOpt.Value.Count == 0 || indicesOpt.Value.Count % 3 != 0)
+            if (indicesOpt == null || indicesOpt.Count == 0 || indicesOpt.Count % 3 != 0)
             {
-                errorBuilder.Append($"Triangle primitive missing valid indices (Accessor found: {(indicesOpt.HasValue)},Count: {(indicesOpt.HasValue ? indicesOpt.Value.Count : 0)}). Index count must be > 0 and a multiple of 3.");
+                errorBuilder.Append($"Triangle primitive missing valid indices (Accessor found: {(indicesOpt != null)},Count: {(indicesOpt != null ? indicesOpt.Count : 0)}). Index count must be > 0 and a multiple of 3.");
                 primitiveError = errorBuilder.ToString();
                 return null;
             }
@@ -992,7 +992,7 @@ namespace Dorreno.Grasshopper
 
             int facesAdded = 0;
             int facesSkippedByIndex = 0;
-            var validGltfIndices = indicesOpt.Value;
+            var validGltfIndices = indicesOpt;
             for (int i = 0; i < validGltfIndices.Count; i += 3)
             {
                 uint glTFI0 = validGltfIndices[i + 0]; uint glTFI1 = validGltfIndices[i + 1]; uint glTFI2 = validGltfIndices[i + 2];

@@ -15,6 +15,9 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using SharpGLTF.Schema2;
+using Mesh = Rhino.Geometry.Mesh;
+using Material = SharpGLTF.Schema2.Material;
+using Texture = SharpGLTF.Schema2.Texture;
 
 #endregion
 
@@ -686,9 +689,9 @@ namespace Dorreno.Rhino.Utils
             var indices = primitive.GetIndexAccessor()?.AsIndicesArray();
             // Primitives without an index accessor are rejected, so non-indexed triangle lists
             // produce no mesh.
-            if (!indices.HasValue || indices.Value.Count == 0 || indices.Value.Count % 3 != 0)
+            if (indices == null || indices.Count == 0 || indices.Count % 3 != 0)
             {
-                errorSb.Append($@"Triangle primitive missing valid indices (Accessor found: {(indices.HasValue)},Count: {(indices.HasValue ? indices.Value.Count : 0)}). Index count must be > 0 and a multiple of 3.");
+                errorSb.Append($@"Triangle primitive missing valid indices (Accessor found: {(indices != null)},Count: {(indices != null ? indices.Count : 0)}). Index count must be > 0 and a multiple of 3.");
                 primitiveError = errorSb.ToString();
                 return null;
             }
@@ -718,11 +721,11 @@ namespace Dorreno.Rhino.Utils
             var facesAddedCount = 0;
             var facesSkippedInvalidIndex = 0;
 
-            for (var i = 0; i < indices.Value.Count; i += 3)
+            for (var i = 0; i < indices.Count; i += 3)
             {
-                var v0 = indices.Value[i];
-                var v1 = indices.Value[i + 1];
-                var v2 = indices.Value[i + 2];
+                var v0 = indices[i];
+                var v1 = indices[i + 1];
+                var v2 = indices[i + 2];
                 // Indices are unsigned, so the vertex count is cast to uint for the comparison.
                 // Faces with any out-of-range index are skipped and reported, while faces that
                 // repeat a vertex are skipped as degenerate. Both kinds are counted in
@@ -767,9 +770,9 @@ namespace Dorreno.Rhino.Utils
             // branch can run here.
             if (facesAddedCount == 0)
             {
-                if (indices.Value.Count > 0)
+                if (indices.Count > 0)
                 {
-                    errorSb.Append($@" All {indices.Value.Count / 3} faces were skipped due to invalid indices or degeneracy. No valid geometry generated.");
+                    errorSb.Append($@" All {indices.Count / 3} faces were skipped due to invalid indices or degeneracy. No valid geometry generated.");
                 }
                 else
                 {
@@ -929,7 +932,7 @@ namespace Dorreno.Rhino.Utils
             primitiveError = errorSb.ToString();
             
             // Scale mesh from Meters to Rhino Units
-            var targetUnitSystem = Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true);
+            var targetUnitSystem = global::Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true);
             double scaleFactor = 1.0; // 1 glTF unit = 1 meter
             switch (targetUnitSystem)
             {
@@ -1136,7 +1139,7 @@ namespace Dorreno.Rhino.Utils
             return Color.FromArgb((byte)(cA.A + ((cB.A - cA.A) * amt)), (byte)(cA.R + ((cB.R - cA.R) * amt)), (byte)(cA.G + ((cB.G - cA.G) * amt)), (byte)(cA.B + ((cB.B - cA.B) * amt)));
         }
 
-        private static Rhino.DocObjects.Material ConvertDisplayMaterialToDocMaterial(
+        private static global::Rhino.DocObjects.Material ConvertDisplayMaterialToDocMaterial(
             DisplayMaterial displayMat,
             string preferredName,
             RhinoDoc doc)
@@ -1146,7 +1149,7 @@ namespace Dorreno.Rhino.Utils
                 return null;
             }
 
-            var docMat = new Rhino.DocObjects.Material();
+            var docMat = new global::Rhino.DocObjects.Material();
             var name = preferredName;
             var suffix = 1;
             // The search starts at suffix 1 and tries names such as "Name (1)" and "Name (2)".
@@ -1166,7 +1169,7 @@ namespace Dorreno.Rhino.Utils
             docMat.SpecularColor = displayMat.Specular;
             docMat.EmissionColor = displayMat.Emission;
             docMat.Transparency = displayMat.Transparency;
-            docMat.Shine = RhinoMath.Clamp(displayMat.Shine, 0.0, Rhino.DocObjects.Material.MaxShine);
+            docMat.Shine = RhinoMath.Clamp(displayMat.Shine, 0.0, global::Rhino.DocObjects.Material.MaxShine);
 
             var bitmapTexture = displayMat.GetBitmapTexture(true);
             if (bitmapTexture != null)
