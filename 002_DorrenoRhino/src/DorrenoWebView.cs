@@ -100,7 +100,7 @@ namespace Dorreno.Rhino
 
             var versionInfo = new Label
             {
-                Text = $"Current Rhino Version: {global::Rhino.RhinoApp.Version}",
+                Text = $"Current Rhino Version: {(global::Rhino.RhinoApp.Version)}",
                 TextAlignment = TextAlignment.Center,
                 Font = new Font(SystemFont.Default, 9),
                 TextColor = Colors.Gray

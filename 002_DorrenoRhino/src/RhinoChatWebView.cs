@@ -34,7 +34,7 @@ namespace Dorreno.Rhino
         private DateTime? _firstPanelShownAt;
         private bool _sizeLogged;
         private Window _hookedWindow;
-        private const string SITE_URL = "https://dorreno.com";
+        private static readonly string SITE_URL = Environment.GetEnvironmentVariable("DORRENO_SITE_URL") ?? "https://dorreno.com";
 
         // Repaint-on-RhinoApp.Idle (debounced)
         private bool _repaintPending;
@@ -69,7 +69,7 @@ namespace Dorreno.Rhino
             webView = new WebView();
 
             // Load Dashboard
-            webView.Url = new Uri("https://dorreno.com/dashboard");
+            webView.Url = new Uri(SITE_URL + "/dashboard");
 
             // Wire up events
             webView.DocumentLoaded += OnDocumentLoaded;
@@ -493,7 +493,7 @@ namespace Dorreno.Rhino
                     webView.Dispose();
                     
                     webView = new WebView();
-                    webView.Url = new Uri("https://dorreno.com/dashboard");
+                    webView.Url = new Uri(SITE_URL + "/dashboard");
                     webView.DocumentLoaded += OnDocumentLoaded;
                     webView.DocumentTitleChanged += OnWebViewTitleChanged;
 

@@ -33,7 +33,7 @@ namespace Dorreno.Grasshopper
         private bool _parametersUpdated;
         private const string ENV_VAR_NAME = "DORRENO_API_KEY";
         private const string GH_SETTING_NAME = "DorrenoComponent:ApiKey";
-        private const string SITE_URL = "https://dorreno.com";
+        private static readonly string SITE_URL = Environment.GetEnvironmentVariable("DORRENO_SITE_URL") ?? "https://dorreno.com";
 
         public DorreNoComponent()
           : base("Dorreno", "Dorreno",
@@ -621,7 +621,7 @@ namespace Dorreno.Grasshopper
 
                 if (!string.IsNullOrEmpty(idToUse))
                 {
-                    string schemaUrl = $"https://dorreno.com/api/v1/{idToUse}/schema";
+                    string schemaUrl = $"{SITE_URL}/api/v1/{idToUse}/schema";
                     _currentState = Templates.RequestState.Requesting;
 
                     // The schema is fetched without an Authorization header when no key is set.

@@ -74,7 +74,7 @@ namespace Dorreno.Grasshopper
         public override GH_Exposure Exposure => GH_Exposure.secondary;
 
         // Base URL of the upload service
-        private const string SITE_URL = "https://app-service.example";
+        private static readonly string SITE_URL = Environment.GetEnvironmentVariable("DORRENO_APP_SERVICE_URL") ?? "https://app-service.example";
 
         protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
         {
