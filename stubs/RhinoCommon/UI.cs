@@ -38,7 +38,7 @@ namespace Rhino.UI
             (panel as IPanel)?.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0, ShowPanelReason.Show);
         }
 
-        // Host hook: the open panel with this id, or null.
-        public static object GetPanel(Guid panelId) => opened.TryGetValue(panelId, out var panel) ? panel : null;
+        // Host hook: the open panels, in the order they opened.
+        public static IEnumerable<object> OpenPanels => new List<object>(opened.Values);
     }
 }
