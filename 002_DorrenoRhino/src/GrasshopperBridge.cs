@@ -330,6 +330,16 @@ namespace Dorreno.Rhino
             }
             else if (obj is IGH_Param param)
             {
+                // Wires ending at this standalone param, from a component output or another param.
+                foreach (var source in param.Sources)
+                {
+                    var sourceObj = source.Attributes?.GetTopLevel?.DocObject ?? source;
+                    connections.Add(new
+                    {
+                        from = new { component = sourceObj.InstanceGuid.ToString(), param = source.Name },
+                        to = new { component = param.InstanceGuid.ToString(), param = param.Name }
+                    });
+                }
                 foreach (var recipient in param.Recipients)
                 {
                     var recipientComp = recipient.Attributes?.GetTopLevel?.DocObject as IGH_Component;

@@ -128,13 +128,17 @@ namespace DorrenoSite
             if (post && path == "/api/upload/supabase")
             {
                 if (!bearer) return Send(ctx, 401, new { error = "Missing Authorization: Bearer <API key>" });
+                // A bad body is answered 200 {"error"}, the answer UploadImageComponent reads as an API error.
                 JObject body = ReadJson(ctx);
                 string b64 = (string)body?["base64Image"], filename = (string)body?["filename"];
                 if (string.IsNullOrEmpty(b64) || string.IsNullOrEmpty(filename))
-                    return Send(ctx, 400, new { error = "Body must be {\"base64Image\",\"filename\"}" });
+                    return Send(ctx, 200, new { error = "Body must be {\"base64Image\",\"filename\"}" });
                 byte[] data;
                 try { data = Convert.FromBase64String(b64); }
-                catch (FormatException) { return Send(ctx, 400, new { error = "base64Image is not valid base64" }); }
+                catch (FormatException) { return Send(ctx, 200, new { error = "base64Image is not valid base64" }); }
+                bool png = data.Length > 4 && data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G';
+                if (!png && !(data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF))
+                    return Send(ctx, 200, new { error = "base64Image is not a PNG or JPEG image" });
                 string name;
                 lock (Uploads)
                 {

@@ -110,6 +110,7 @@ namespace Grasshopper.Kernel
                 }
             }
             foreach (var p in outputs) ((IGH_ParamInternal)p).PostProcessData();
+            Attributes?.ExpireLayout(); // the message and what the attributes show may have changed
         }
 
         public class GH_InputParamManager

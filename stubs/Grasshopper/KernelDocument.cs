@@ -238,6 +238,14 @@ namespace Grasshopper.Kernel
             else if (obj is IGH_BakeAwareData data && data.BakeGeometry(doc, att, out var id)) ids.Add(id);
             ids.RemoveAll(id => id == Guid.Empty);
             m_ids.AddRange(ids);
+            // What the viewport would show: each object the bake added, with its material.
+            foreach (var o in doc.Objects.Where(o => ids.Contains(o.Id)))
+            {
+                var a = o.Attributes;
+                var m = a.MaterialSource == ObjectMaterialSource.MaterialFromObject && a.MaterialIndex >= 0 && a.MaterialIndex < doc.Materials.Count ? doc.Materials[a.MaterialIndex] : null;
+                RhinoApp.WriteLine($"Baked {(o.Geometry is Rhino.Geometry.Mesh mesh ? $"mesh ({mesh.Vertices.Count} vertices, {mesh.Faces.Count} faces)" : o.Geometry?.GetType().Name)} \"{a.Name}\""
+                    + (m == null ? "" : $", material \"{m.Name}\"" + (m.GetBitmapTexture()?.FileReference?.FullPath is string t ? " with texture " + t : "")));
+            }
             return ids.Count > 0;
         }
     }

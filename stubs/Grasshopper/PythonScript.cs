@@ -1,6 +1,6 @@
 // Stand-in for Rhino 8's "Python 3 Script" Grasshopper component (RhinoCodePluginGH), shipped with the
 // Grasshopper stand-in: it holds its code and variable parameters and runs the code with python3,
-// each input bound to a variable and each output read back from the variable of its name.
+// each input bound to a variable (converted to its type hint) and each output read back from the variable of its name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,7 +52,7 @@ with open(_gh_sys.argv[1], 'w') as _gh_f:
         }
 
         private static IGH_Param Variable(string name) =>
-            new Param_GenericObject { Name = name, NickName = name, Description = "Script variable " + name, Optional = true, Access = GH_ParamAccess.item };
+            new ScriptVariableParam { Name = name, NickName = name, Description = "Script variable " + name, Optional = true, Access = GH_ParamAccess.item };
 
         private static bool IsScript(IGH_Param p) => p.Name.Equals("script", StringComparison.OrdinalIgnoreCase);
         private static bool IsOut(IGH_Param p) => p.Name == "out";
@@ -90,18 +90,18 @@ with open(_gh_sys.argv[1], 'w') as _gh_f:
                 if (inputs[i].Access == GH_ParamAccess.tree)
                 {
                     DA.GetDataTree(i, out GH_Structure<IGH_Goo> tree);
-                    value = tree.Paths.ToDictionary(p => p.ToString(), p => (object)tree.get_Branch(p).Select(Plain).ToList());
+                    value = tree.Paths.ToDictionary(p => p.ToString(), p => (object)tree.get_Branch(p).Select(g => Plain(inputs[i], g)).ToList());
                 }
                 else if (inputs[i].Access == GH_ParamAccess.list)
                 {
                     var list = new List<IGH_Goo>();
                     DA.GetDataList(i, list);
-                    value = list.Select(Plain).ToList();
+                    value = list.Select(g => Plain(inputs[i], g)).ToList();
                 }
                 else
                 {
                     IGH_Goo goo = null;
-                    if (DA.GetData(i, ref goo)) value = Plain(goo);
+                    if (DA.GetData(i, ref goo)) value = Plain(inputs[i], goo);
                 }
                 script.Append(inputs[i].NickName).Append(" = ").Append(Literal(value)).Append('\n');
             }
@@ -151,10 +151,16 @@ with open(_gh_sys.argv[1], 'w') as _gh_f:
             }
         }
 
-        private static object Plain(IGH_Goo goo)
+        /// <summary>The item as the script sees it: a plain value, converted to the input's type hint.</summary>
+        private object Plain(IGH_Param param, IGH_Goo goo)
         {
             var value = goo?.ScriptVariable();
-            return value == null || value is string || value is bool || value is int || value is double ? value : goo.ToString();
+            if (!(value == null || value is string || value is bool || value is int || value is double)) value = goo.ToString();
+            var hint = (param as ScriptVariableParam)?.Converter;
+            if (value == null || hint == null || hint.Type == typeof(object)) return value;
+            if (GooConvert.TryChange(value, hint.Type, out var converted)) return converted;
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{param.NickName}: cannot convert '{value}' to {hint.TypeName}");
+            return null;
         }
 
         private static string Literal(object value)
@@ -195,6 +201,48 @@ with open(_gh_sys.argv[1], 'w') as _gh_f:
         {
             if (reader.ItemExists("Code")) Code = reader.GetString("Code");
             return base.Read(reader);
+        }
+    }
+
+    /// <summary>A script variable; the type hint selected in its TypeHints converts each item before the script sees it.</summary>
+    public class ScriptVariableParam : Param_GenericObject
+    {
+        public ScriptVariableParam() { TypeHints = new TypeHintList(this); }
+
+        public TypeHintList TypeHints { get; }
+        public TypeHint Converter { get; internal set; }
+    }
+
+    public sealed class TypeHint
+    {
+        internal static readonly TypeHint[] All =
+        {
+            new TypeHint("object", typeof(object)), new TypeHint("int", typeof(int)), new TypeHint("float", typeof(double)),
+            new TypeHint("str", typeof(string)), new TypeHint("bool", typeof(bool)),
+        };
+
+        private TypeHint(string name, Type type) { TypeName = name; Type = type; }
+
+        public string TypeName { get; }
+        public Type Type { get; }
+    }
+
+    /// <summary>The hints a script variable offers; selecting one (by type or by name) expires the variable.</summary>
+    public sealed class TypeHintList
+    {
+        private readonly ScriptVariableParam m_param;
+
+        internal TypeHintList(ScriptVariableParam param) { m_param = param; }
+
+        public bool Select(Type type) => Use(TypeHint.All.FirstOrDefault(h => h.Type == type));
+        public bool Select(string name) => Use(TypeHint.All.FirstOrDefault(h => h.TypeName.Equals(name, StringComparison.OrdinalIgnoreCase)));
+
+        private bool Use(TypeHint hint)
+        {
+            if (hint == null) return false;
+            m_param.Converter = hint;
+            m_param.ExpireSolution(false);
+            return true;
         }
     }
 }

@@ -140,6 +140,10 @@ namespace Rhino.Geometry
     public abstract class GeometryBase
     {
         public ArchivableDictionary UserDictionary { get; } = new ArchivableDictionary();
+
+        // Same geometry: here, meshes with the same vertices and faces.
+        public static bool GeometryEquals(GeometryBase first, GeometryBase second) =>
+            first is Mesh a && second is Mesh b && a.Vertices.SequenceEqual(b.Vertices) && a.Faces.SequenceEqual(b.Faces);
     }
 
     public class Mesh : GeometryBase

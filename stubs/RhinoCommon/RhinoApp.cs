@@ -201,9 +201,19 @@ namespace Rhino
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null || !File.Exists(file)) { WriteLine("File not found: " + file); return false; }
+            int before = doc.Objects.Count;
             bool? read = FileImportPlugIn.Import(file, doc);
             if (read == null) WriteLine("No importer for " + Path.GetExtension(file) + " files.");
             if (read != true) return false;
+            // What the viewport would show: each object the import added.
+            foreach (var obj in doc.Objects.Skip(before))
+            {
+                var a = obj.Attributes;
+                var material = a.MaterialIndex >= 0 && a.MaterialIndex < doc.Materials.Count ? doc.Materials[a.MaterialIndex] : null;
+                var mesh = obj.Geometry as Geometry.Mesh;
+                WriteLine($"Added {(mesh != null ? $"mesh ({mesh.Vertices.Count} vertices, {mesh.Faces.Count} faces)" : obj.Geometry?.GetType().Name)} \"{a.Name}\""
+                    + (material == null ? "" : $", material \"{material.Name}\"" + (material.GetBitmapTexture() is DocObjects.Texture t ? " with texture " + t.FileReference?.FullPath : "")));
+            }
             RhinoDoc.RaiseEndOpenDocument(doc, file, true);
             return true;
         }

@@ -1,6 +1,7 @@
 extern alias rh;
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Rhino;
 using Xunit;
@@ -16,6 +17,9 @@ namespace DorrenoTests
     /// </summary>
     public static class TestHost
     {
+        /// <summary>The repository's folder, wherever the build puts the test assembly.</summary>
+        public static readonly string Repo = typeof(TestHost).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+            .Cast<System.Reflection.AssemblyMetadataAttribute>().First(a => a.Key == "RepoRoot").Value;
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "dorreno-tests-" + Guid.NewGuid().ToString("N"));
         private static readonly Lazy<bool> started = new Lazy<bool>(StartOnce);
 
@@ -23,11 +27,11 @@ namespace DorrenoTests
 
         private static bool StartOnce()
         {
+            SiteFixture.Start(); // sets DORRENO_SITE_URL before the plug-in reads it
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-            string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            Environment.SetEnvironmentVariable("RHINO_STUB_PYTHONPATH", Path.Combine(repo, "stubs/python"));
+            Environment.SetEnvironmentVariable("RHINO_STUB_PYTHONPATH", Path.Combine(Repo, "stubs/python"));
             var ready = new ManualResetEventSlim();
             new Thread(() =>
             {

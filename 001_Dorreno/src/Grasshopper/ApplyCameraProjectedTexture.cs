@@ -110,9 +110,9 @@ namespace Dorreno.Grasshopper
             if (!DA.GetData("Mesh", ref currentMesh)) return; // Essential
             DA.GetData("Image URL", ref currentImageUrl); // Optional
 
-            // This is true only when nothing is cached yet or the input is null. Once a mesh is
-            // cached, a reset is driven by a URL change or a null input.
-            bool meshChanged = _inputMeshCache == null || currentMesh == null;
+            // True when nothing is cached yet, the input is null, or the input differs from the
+            // cached mesh.
+            bool meshChanged = _inputMeshCache == null || currentMesh == null || !GeometryBase.GeometryEquals(_inputMeshCache, currentMesh);
             bool urlChanged = _imageUrl != currentImageUrl;
             bool inputMeshBecameNull = currentMesh == null;
 

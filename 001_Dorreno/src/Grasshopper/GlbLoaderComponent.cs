@@ -142,7 +142,7 @@ namespace Dorreno.Grasshopper
                 // the current factor.
                 switch (Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true))
                 {
-                    case "cm": _docScale = 10; break;
+                    case "cm": _docScale = 100; break;
                     case "mm": _docScale = 1000; break;
                     case "in": _docScale = 39.3701; break;
                     case "ft": _docScale = 3.280841666667; break;
@@ -781,6 +781,12 @@ namespace Dorreno.Grasshopper
             if (rhinoMesh != null && rhinoMesh.IsValid)
             {
                 rhinoMesh.Transform(worldTransform);
+                // The scale is skipped when the factor is 1 within 1e-6, which avoids a needless
+                // transform for metre documents.
+                if (Math.Abs(_docScale - 1.0) > 1e-6)
+                {
+                    rhinoMesh.Transform(Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, _docScale));
+                }
                 // This starts from the default (-1) entry and only switches to the primitive's own
                 // material when its logical index was mapped. A material that failed to map still
                 // gets a valid index.
@@ -1157,12 +1163,6 @@ namespace Dorreno.Grasshopper
 
             primitiveError = errorBuilder.ToString();
 
-            // The scale is skipped when the factor is 1 within 1e-6, which avoids a needless
-            // transform for metre documents.
-            if (Math.Abs(_docScale - 1.0) > 1e-6)
-            {
-                compactedMesh.Transform(Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, _docScale));
-            }
             Rhino.RhinoApp.WriteLine($"GLB Primitive Convert: Success. Vertices={compactedMesh.Vertices.Count}, Faces={compactedMesh.Faces.Count}, TCs={compactedMesh.TextureCoordinates.Count}");
             return compactedMesh;
         }
@@ -1170,11 +1170,18 @@ namespace Dorreno.Grasshopper
         private Rhino.Geometry.Transform ConvertMatrix4x4(System.Numerics.Matrix4x4 matrix)
         {
             Rhino.Geometry.Transform rhinoTransform = Rhino.Geometry.Transform.Identity;
-            rhinoTransform.M00 = matrix.M11; rhinoTransform.M01 = matrix.M12; rhinoTransform.M02 = matrix.M13; rhinoTransform.M03 = matrix.M14;
-            rhinoTransform.M10 = matrix.M21; rhinoTransform.M11 = matrix.M22; rhinoTransform.M12 = matrix.M23; rhinoTransform.M13 = matrix.M24;
-            rhinoTransform.M20 = matrix.M31; rhinoTransform.M21 = matrix.M32; rhinoTransform.M22 = matrix.M33; rhinoTransform.M23 = matrix.M34;
-            rhinoTransform.M30 = matrix.M41; rhinoTransform.M31 = matrix.M42; rhinoTransform.M32 = matrix.M43; rhinoTransform.M33 = matrix.M44;
-            return rhinoTransform;
+            // System.Numerics uses row vectors (translation in M41..M43) and Rhino column vectors,
+            // so the copy transposes; then the transform is taken into the Z-up axes the vertices
+            // are already in, (x, y, z) -> (x, -z, y).
+            rhinoTransform.M00 = matrix.M11; rhinoTransform.M01 = matrix.M21; rhinoTransform.M02 = matrix.M31; rhinoTransform.M03 = matrix.M41;
+            rhinoTransform.M10 = matrix.M12; rhinoTransform.M11 = matrix.M22; rhinoTransform.M12 = matrix.M32; rhinoTransform.M13 = matrix.M42;
+            rhinoTransform.M20 = matrix.M13; rhinoTransform.M21 = matrix.M23; rhinoTransform.M22 = matrix.M33; rhinoTransform.M23 = matrix.M43;
+            rhinoTransform.M30 = matrix.M14; rhinoTransform.M31 = matrix.M24; rhinoTransform.M32 = matrix.M34; rhinoTransform.M33 = matrix.M44;
+            var yUpToZUp = Rhino.Geometry.Transform.Identity;
+            yUpToZUp.M11 = 0; yUpToZUp.M12 = -1; yUpToZUp.M21 = 1; yUpToZUp.M22 = 0;
+            var zUpToYUp = Rhino.Geometry.Transform.Identity;
+            zUpToYUp.M11 = 0; zUpToYUp.M12 = 1; zUpToYUp.M21 = -1; zUpToYUp.M22 = 0;
+            return yUpToZUp * rhinoTransform * zUpToYUp;
         }
 
         private byte LinearToSRgb(float linear)

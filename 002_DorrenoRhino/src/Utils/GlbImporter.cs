@@ -644,6 +644,22 @@ namespace Dorreno.Rhino.Utils
             if (rhinoMesh != null)
             {
                 rhinoMesh.Transform(worldTransform);
+                // Scale mesh from Meters to Rhino Units
+                var targetUnitSystem = global::Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true);
+                double scaleFactor = 1.0; // 1 glTF unit = 1 meter
+                switch (targetUnitSystem)
+                {
+                    case "cm": scaleFactor = 100.0; break;
+                    case "mm": scaleFactor = 1000.0; break;
+                    case "in": scaleFactor = 39.3701; break;
+                    case "ft": scaleFactor = 3.280841666667; break;
+                    case "m": default: break;
+                }
+
+                if (Math.Abs(scaleFactor - 1.0) > 0.000001)
+                {
+                    rhinoMesh.Transform(Transform.Scale(Point3d.Origin, scaleFactor));
+                }
                 // This defaults to the fallback material at key -1, which ProcessMaterials always
                 // adds, so 0 is only used when the map has no fallback entry.
                 var materialIndex = materialIndexMap.ContainsKey(-1) ? materialIndexMap[-1] : 0;
@@ -931,23 +947,6 @@ namespace Dorreno.Rhino.Utils
 
             primitiveError = errorSb.ToString();
             
-            // Scale mesh from Meters to Rhino Units
-            var targetUnitSystem = global::Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true);
-            double scaleFactor = 1.0; // 1 glTF unit = 1 meter
-            switch (targetUnitSystem)
-            {
-                case "cm": scaleFactor = 10.0; break;
-                case "mm": scaleFactor = 1000.0; break;
-                case "in": scaleFactor = 39.3701; break;
-                case "ft": scaleFactor = 3.280841666667; break;
-                case "m": default: break;
-            }
-
-            if (Math.Abs(scaleFactor - 1.0) > 0.000001)
-            {
-                mesh.Transform(Transform.Scale(Point3d.Origin, scaleFactor));
-            }
-
             DebugLog($@"Primitive: Success. Vertices={mesh.Vertices.Count}, Faces={mesh.Faces.Count}, TCs={mesh.TextureCoordinates.Count}");
             return mesh;
         }
@@ -1118,13 +1117,19 @@ namespace Dorreno.Rhino.Utils
             var t = Transform.Identity;
 
             // System.Numerics stores the translation in M41..M43 under a row-vector convention,
-            // while Rhino uses column vectors. This copy is element for element with no transpose.
-            t.M00 = m.M11; t.M01 = m.M12; t.M02 = m.M13; t.M03 = m.M14;
-            t.M10 = m.M21; t.M11 = m.M22; t.M12 = m.M23; t.M13 = m.M24;
-            t.M20 = m.M31; t.M21 = m.M32; t.M22 = m.M33; t.M23 = m.M34;
-            t.M30 = m.M41; t.M31 = m.M42; t.M32 = m.M43; t.M33 = m.M44;
+            // while Rhino uses column vectors, so the copy transposes.
+            t.M00 = m.M11; t.M01 = m.M21; t.M02 = m.M31; t.M03 = m.M41;
+            t.M10 = m.M12; t.M11 = m.M22; t.M12 = m.M32; t.M13 = m.M42;
+            t.M20 = m.M13; t.M21 = m.M23; t.M22 = m.M33; t.M23 = m.M43;
+            t.M30 = m.M14; t.M31 = m.M24; t.M32 = m.M34; t.M33 = m.M44;
 
-            return t;
+            // The vertices are already in Rhino's Z-up axes, (x, y, z) -> (x, -z, y), so the node
+            // transform is taken into those axes too.
+            var yUpToZUp = Transform.Identity;
+            yUpToZUp.M11 = 0; yUpToZUp.M12 = -1; yUpToZUp.M21 = 1; yUpToZUp.M22 = 0;
+            var zUpToYUp = Transform.Identity;
+            zUpToYUp.M11 = 0; zUpToYUp.M12 = 1; zUpToYUp.M21 = -1; zUpToYUp.M22 = 0;
+            return yUpToZUp * t * zUpToYUp;
         }
         /// <summary>
         /// Applies a 1/2.2 power per channel and scales to 0-255, e.g. a linear 0.5 becomes about
