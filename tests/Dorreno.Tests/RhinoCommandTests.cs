@@ -44,7 +44,8 @@ namespace DorrenoTests
         [Fact]
         public void ImportGlbAddsOneNamedMeshPerPrimitiveWithDocumentMaterialsAndPngTexture()
         {
-            string glb = Path.Combine(SampleGlbs(), "two_meshes.glb");
+            TestHost.Start();
+            string glb = Path.Combine(SiteFixture.Files, "two_meshes.glb");
             var doc = TestHost.OnUi(() => RhinoDoc.ActiveDoc);
             int before = doc.Objects.Count, materialsBefore = doc.Materials.Count;
             TestHost.Type($"_-Import \"{glb}\"");
@@ -131,13 +132,6 @@ namespace DorrenoTests
         {
             string dir = Path.Combine(TestHost.Home, "t" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        static string SampleGlbs()
-        {
-            string dir = NewDir();
-            Process.Start("python3", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "make_glb.py")}\" \"{dir}\"").WaitForExit();
             return dir;
         }
 

@@ -9,22 +9,11 @@ namespace DorrenoTests
     /// <summary>The slips of issue 7, each through the job that showed it.</summary>
     public class SlipTests
     {
-        internal static string SampleGlbs()
-        {
-            string dir = Path.Combine(TestHost.Home, "glb");
-            if (!File.Exists(Path.Combine(dir, "node_transform.glb")))
-            {
-                var python = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", $"\"{TestHost.Repo}/tests/data/make_glb.py\" \"{dir}\"") { UseShellExecute = false });
-                python.WaitForExit();
-            }
-            return dir;
-        }
-
         [Fact]
         public void FileImportPlacesANodeTranslatedGlbInCentimetres()
         {
-            string file = Path.Combine(SampleGlbs(), "node_transform.glb");
             TestHost.Start();
+            string file = Path.Combine(SiteFixture.Files, "node_transform.glb");
             var doc = RhinoDoc.ActiveDoc;
             var units = doc.ModelUnitSystem;
             doc.ModelUnitSystem = UnitSystem.Centimeters;
