@@ -55,11 +55,11 @@ var steps = [
   // 5. Save Viewport.
   ['place Save Viewport with Save=true', function () { return place([{ id: 'save', name: 'Boolean Toggle', value: true, x: 0, y: 500 }, { id: 'view', name: 'Save Viewport', x: 250, y: 500 }]); }],
   ['wire Save', function () { return wires('connectComponents', [['save', '0', 'view', 'Save']]); }],
-  ['Save Viewport', function () { return until('view', function (c) { return out(c, 'FilePath').dataCount > 0; }).then(show); }],
+  ['Save Viewport', function () { return until('view', function (c) { return out(c, 'FilePath').values[0]; }).then(show); }],
   // 2. Upload Image: the saved PNG uploaded.
   ['place Upload Image with Upload=true', function () { return place([{ id: 'up', name: 'Boolean Toggle', value: true, x: 250, y: 600 }, { id: 'upload', name: 'Upload Image', x: 500, y: 500 }]); }],
   ['wire the PNG path and Upload', function () { return wires('connectComponents', [['view', 'FilePath', 'upload', 'File Path'], ['up', '0', 'upload', 'Upload']]); }],
-  ['Upload Image', function () { return until('upload', function (c) { return out(c, 'URL').dataCount > 0 || messages(c).length > 0; }).then(show); }],
+  ['Upload Image', function () { return until('upload', function (c) { return out(c, 'URL').values[0] || messages(c).length > 0; }).then(show); }],
   ['Upload=false', function () {
     return place([{ id: 'noUp', name: 'Boolean Toggle', value: false, x: 250, y: 650 }])
       .then(function () { return wires('disconnectComponents', [['up', '0', 'upload', 'Upload']]); })
@@ -82,7 +82,7 @@ var steps = [
   // 4. Projected Texture: the one mesh of node_transform.glb and red.png, then baked.
   ['place Projected Texture', function () { return place([{ id: 'glb3', name: 'Panel', value: files + 'node_transform.glb', x: 0, y: 1300 }, { id: 'oneGlb', name: 'Load GLBs from URLs', x: 250, y: 1300 }, { id: 'tex', name: 'Panel', value: files + 'red.png', x: 250, y: 1400 }, { id: 'proj', name: 'Projected Texture', x: 500, y: 1300 }]); }],
   ['wire mesh and image URL', function () { return wires('connectComponents', [['glb3', '0', 'oneGlb', 'URLs'], ['oneGlb', 'Meshes', 'proj', 'Mesh'], ['tex', '0', 'proj', 'Image URL']]); }],
-  ['Projected Texture', function () { return until('proj', function (c) { return out(c, 'Material').dataCount > 0; }).then(show); }],
+  ['Projected Texture', function () { return until('proj', function (c) { return out(c, 'Material').values[0]; }).then(show); }],
   ['bake Projected Texture', function () { return bake('proj'); }],
   // Dorreno's menu is used on the host from here on ("Reset Dorreno", "Load New Dorreno", ...).
   ['watch Dorreno for 30 s', function () {

@@ -362,5 +362,43 @@ namespace DorrenoTests
             Assert.Matches("Baked mesh \\(4 vertices, 2 faces\\) \"Quad\", material \"two_meshes_Blue[^\"]*\" with texture .+\\.png", baked);
             Assert.Contains("Baked mesh (3 vertices, 1 faces) \"Tri\", material \"two_meshes_Red", baked);
         }
+
+        // Issue 7: a node translated by (1, 2, 3) m holding a vertex at its origin lands at (1, -3, 2) m.
+        [Fact]
+        public void LoadGlbsPlacesANodeTranslatedGlbInCentimetres()
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            var units = doc.ModelUnitSystem;
+            doc.ModelUnitSystem = UnitSystem.Centimeters;
+            try
+            {
+                var glbs = Add(new GlbLoaderComponent());
+                Wire(glbs, "URLs", Panel(Url("node_transform.glb")));
+                Until(() => glbs.Message == "Done", glbs);
+                var moved = TestHost.OnUi(() => ((GH_Mesh)Out(glbs, "Meshes").VolatileData.AllData(true).Single()).Value);
+                Assert.Contains(moved.Vertices, v => Math.Abs(v.X - 100) < 1e-3 && Math.Abs(v.Y + 300) < 1e-3 && Math.Abs(v.Z - 200) < 1e-3);
+            }
+            finally { doc.ModelUnitSystem = units; }
+        }
+
+        // Issue 7: wiring in another mesh gives the new mesh, not the first one again.
+        [Fact]
+        public void ProjectedTextureFollowsANewInputMesh()
+        {
+            Png("follow.png", 4, 4, Color.Blue);
+            var first = Add(new GlbLoaderComponent());
+            var second = Add(new GlbLoaderComponent());
+            var projected = Add(new ApplyCameraProjectedTexture());
+            Wire(first, "URLs", Panel(Url("node_transform.glb")));
+            Wire(second, "URLs", Panel(Url("upright.glb")));
+            Wire(projected, "Image URL", Panel(Url("follow.png")));
+            Wire(projected, "Mesh", Out(first, "Meshes"));
+            Func<IGH_Param, Point3f[]> vertices = p => TestHost.OnUi(() => p.VolatileData.AllData(true).OfType<GH_Mesh>().SelectMany(m => m.Value.Vertices).ToArray());
+            Until(() => vertices(Out(projected, "Mesh")).Length == 3, projected);
+            Assert.Equal(vertices(Out(first, "Meshes")), vertices(Out(projected, "Mesh")));
+
+            Change(() => { In(projected, "Mesh").RemoveAllSources(); In(projected, "Mesh").AddSource(Out(second, "Meshes")); });
+            Until(() => vertices(Out(projected, "Mesh")).SequenceEqual(vertices(Out(second, "Meshes"))), projected);
+        }
     }
 }

@@ -228,7 +228,8 @@ namespace DorrenoTests
         {
             var slider = Create(new { name = "Number Slider" })[0];
             var py = Python(new { code = "a = x", inputs = new[] { new { name = "x" } } });
-            Api(new { action = "connectComponents", connections = new[] { Wire(slider, "0", py, "x") } });
+            var panel = Create(new { name = "Panel" })[0];
+            Api(new { action = "connectComponents", connections = new[] { Wire(slider, "0", py, "x"), Wire(slider, "0", panel, "0"), Wire(py, "a", panel, "0") } });
             var group = Api(new { action = "groupComponents", instanceGuids = new[] { slider, py }, label = "Pair" })["group"];
             var moved = Api(new { action = "applyLayout", positions = new[] { new { instanceGuid = py, x = 321, y = 654 } } })["results"][0];
             Assert.True((bool)moved["moved"]);
@@ -238,6 +239,9 @@ namespace DorrenoTests
             Assert.Equal("Python 3 Script", (string)comp["name"]);
             Assert.Equal("slider", (string)canvas["components"].Single(c => (string)c["instanceGuid"] == slider)["category"]);
             Assert.Contains(canvas["connections"], c => (string)c["from"]["component"] == slider && (string)c["to"]["component"] == py && (string)c["to"]["param"] == "x");
+            // Wires that end at a standalone param (a Panel), from a param and from a component output.
+            Assert.Contains(canvas["connections"], c => (string)c["from"]["component"] == slider && (string)c["to"]["component"] == panel);
+            Assert.Contains(canvas["connections"], c => (string)c["from"]["component"] == py && (string)c["from"]["param"] == "a" && (string)c["to"]["component"] == panel);
             Assert.Equal(new[] { slider, py }, canvas["groups"].Single(g => (string)g["instanceGuid"] == (string)group["instanceGuid"])["instanceGuids"].Values<string>());
         }
 

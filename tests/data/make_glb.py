@@ -2,6 +2,7 @@
 
 two_meshes.glb: two meshes ("Quad" with a textured material, "Tri" with a plain red one).
 node_transform.glb: one triangle with a vertex at its node's origin, the node translated by (1, 2, 3) m.
+upright.glb: one larger triangle, standing upright.
 Usage: python3 make_glb.py OUTPUT_DIR
 """
 import json, os, struct, sys, zlib
@@ -71,3 +72,8 @@ g = Glb()
 g.doc["materials"] = [{"name": "Grey"}]
 g.mesh("Moved", [0, 0, 0, 1, 0, 0, 0, 1, 0], [0, 1, 2], 0, node={"translation": [1, 2, 3]})
 g.write(os.path.join(out, 'node_transform.glb'))
+
+g = Glb()
+g.doc["materials"] = [{"name": "Grey"}]
+g.mesh("Upright", [0, 0, 0, 2, 0, 0, 0, 2, 0], [0, 1, 2], 0)
+g.write(os.path.join(out, 'upright.glb'))
