@@ -41,11 +41,10 @@ namespace DorrenoTests
             Environment.SetEnvironmentVariable("DORRENO_SITE_URL", Url);
             Environment.SetEnvironmentVariable("DORRENO_APP_SERVICE_URL", Url);
 
-            // Built beside the tests: <repo>/stubs/DorrenoSite/bin/<config>/<tfm>, or with
-            // DORRENO_BUILD_ROOT <root>/bin/DorrenoSite/<config>/<tfm>.
+            // Built beside the tests: <repo>/stubs/DorrenoSite/bin/<config>/<tfm>.
             string tail = Path.Combine(Path.GetFileName(Path.GetDirectoryName(bin)), Path.GetFileName(bin), "DorrenoSite.exe");
-            string exe = new[] { Path.Combine(bin, "../../../../../stubs/DorrenoSite/bin", tail), Path.Combine(bin, "../../../DorrenoSite", tail) }
-                .Select(Path.GetFullPath).FirstOrDefault(File.Exists) ?? throw new FileNotFoundException("DorrenoSite.exe is not built", tail);
+            string exe = Path.Combine(TestHost.Repo, "stubs/DorrenoSite/bin", tail);
+            if (!File.Exists(exe)) throw new FileNotFoundException("DorrenoSite.exe is not built", exe);
             var listening = new ManualResetEventSlim();
             var site = Run("mono", $"\"{exe}\" --port {port} --agent \"{AgentFile}\" --files \"{Files}\"", line =>
             {

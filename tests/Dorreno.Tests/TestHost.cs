@@ -31,7 +31,6 @@ namespace DorrenoTests
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-            Environment.SetEnvironmentVariable("RHINO_STUB_PYTHONPATH", Path.Combine(Repo, "stubs/python"));
             var ready = new ManualResetEventSlim();
             new Thread(() =>
             {
