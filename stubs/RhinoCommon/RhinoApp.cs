@@ -144,8 +144,6 @@ namespace Rhino
                 var command = Command.Find(name);
                 if (command != null)
                     ok = Command.Run(command, RhinoDoc.ActiveDoc, raw.TrimStart('_').StartsWith("-") ? RunMode.Scripted : RunMode.Interactive) == Result.Success;
-                else if (ApplicationSettings.CommandAliasList.IsAlias(name))
-                    ok = RunScript(ApplicationSettings.CommandAliasList.GetMacro(name), echo);
                 else switch (name.ToLowerInvariant())
                 {
                     case "runpythonscript": ok = RunPython(Arg()); break;
@@ -286,22 +284,14 @@ namespace Rhino.ApplicationSettings
         };
 
         public static Color GetPaintColor(PaintColor whichColor) => colors[whichColor];
-        public static void SetPaintColor(PaintColor whichColor, Color c) => colors[whichColor] = c;
     }
 
+    // The stand-in's Rhino defines no aliases: the table stays empty.
     public static class CommandAliasList
     {
         static readonly Dictionary<string, string> aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public static bool Add(string alias, string macro)
-        {
-            if (aliases.ContainsKey(alias)) return false;
-            aliases[alias] = macro;
-            return true;
-        }
-
         public static bool IsAlias(string alias) => aliases.ContainsKey(alias);
-        public static string GetMacro(string alias) => aliases.TryGetValue(alias, out var macro) ? macro : null;
         public static string[] GetNames() => aliases.Keys.ToArray();
     }
 }
