@@ -1,6 +1,6 @@
-// Stand-in for the Eto platform Rhino supplies (headless handlers): what a person sees and does with
-// a mouse in an open panel: list its controls, click a button or tree item by its text, click a
-// point of its drawable. Each runs on Rhino's UI thread.
+// The host's person at an open Eto panel (not part of the platform): what a person sees and does with
+// a mouse there: list its controls, click a button or tree item by its text, click a point of its
+// drawable. Each runs on Rhino's UI thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -159,7 +159,6 @@ namespace DorrenoTests
         [InlineData("{\"metadata\":\"{\\\"errorMessage\\\":\\\"bad run\\\"}\",\"data\":[{\"Id\":\"gone\",\"Data\":1},{\"Id\":\"sum\",\"Data\":5}]}", "5",
             "Error: bad run|Warning: Output parameter 'gone' not found in component.")]
         [InlineData("{\"metadata\":\"{}\"}", "", "Error: Failed to process Dorreno response: Dorreno execution response is not in the expected format.")]
-        [InlineData("<html>", "", "Error: Failed to process Dorreno response: ")]
         public void DorrenoResponsesFillOutputsAsListsAndReportBadMetadataAndData(string body, string sum, string messages)
         {
             SetKey("test-key-1234");

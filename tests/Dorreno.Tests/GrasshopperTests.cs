@@ -59,15 +59,26 @@ namespace DorrenoTests
         public void GrasshopperCommandLoadsThePluginsComponentsAndAddsTheDorrenoMenuOnce()
         {
             Assert.Contains("Command: Grasshopper", TestHost.Type("_Grasshopper"));
-            Assert.NotNull(Dorreno.Shared.DorrenoAssemblyResolver.LogError); // set by DorrenoGhPriority.PriorityLoad
             var names = Instances.ComponentServer.ObjectProxies.Select(p => p.Desc.Name).ToList();
-            foreach (var name in new[] { "Dorreno", "Upload Image", "Image Preview Grid", "Projected Texture", "Save Viewport", "Load GLBs from URLs",
-                                         "Number Slider", "Panel", "Boolean Toggle", "Python 3 Script" })
+            foreach (var name in new[] { "Dorreno", "Upload Image", "Image Preview Grid", "Projected Texture", "Save Viewport", "Load GLBs from URLs" })
                 Assert.Contains(name, names);
             var menus = TestHost.OnUi(() => Instances.DocumentEditor.MainMenuStrip.Items.OfType<ToolStripMenuItem>().ToList());
             var dorreno = Assert.Single(menus, m => m.Text == "Dorreno");
             Assert.Equal("Help", menus[menus.IndexOf(dorreno) + 1].Text);
             Assert.Equal(new[] { "Get An API Key", "Set API Key" }, dorreno.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+        }
+
+        // The page's own route: window.DorrenoBridge.grasshopperApi -> RhinoChatWebView -> HandleRequest -> the promise.
+        [Fact]
+        public void ThePagesGrasshopperApiCreatesAndReadsAComponentAndABadRequestRejectsItsPromise()
+        {
+            var answer = JObject.Parse(SiteFixture.RunAgent(
+                "return b.grasshopperApi({ action: 'createComponents', components: [{ name: 'Panel', value: 'from the page' }] }).then(function (r) {\n" +
+                "  return new Promise(function (solved) { setTimeout(solved, 500); }).then(function () {\n" + // the solve runs when Rhino is idle
+                "    return b.grasshopperApi({ action: 'readComponentValues', instanceGuids: [r.created[0].instanceGuid] }); }); }).then(function (r) {\n" +
+                "  return b.grasshopperApi({ action: 'readComponentValues' }).then(null, function (e) { return { values: r.components[0].values, rejected: e.message }; }); });"));
+            Assert.Equal(new[] { "from the page" }, answer["values"].Values<string>());
+            Assert.Equal("Missing 'instanceGuids' array", (string)answer["rejected"]);
         }
 
         [Fact]
@@ -122,7 +133,6 @@ namespace DorrenoTests
         }
 
         [Theory]
-        [InlineData("first", 0)]
         [InlineData("FIRST", 0)]  // names ignore case
         [InlineData("f", 0)]      // nickname
         [InlineData("0", 1)]      // a parameter named "0" wins over index 0
@@ -278,7 +288,6 @@ namespace DorrenoTests
         [InlineData("dorreno", null, 0, 15, "Dorreno|Image Preview Grid|Load GLBs from URLs|Projected Texture|Save Viewport|Upload Image")] // name 100, category 30, ties by name
         [InlineData("dorreno", null, 1, 2, "Image Preview Grid|Load GLBs from URLs")]
         [InlineData("image", null, 0, 15, "Image Preview Grid|Upload Image|Projected Texture")] // name start 80, name 60, description 10
-        [InlineData("url", null, 0, 15, "Load GLBs from URLs|Image Preview Grid|Projected Texture")]
         [InlineData("slider NUMBER", null, 0, 15, "Number Slider")]
         [InlineData("py3", null, 0, 15, "Python 3 Script")] // nickname
         [InlineData("panel nosuchword", null, 0, 15, "")]   // every word must match

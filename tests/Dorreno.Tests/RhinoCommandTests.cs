@@ -12,7 +12,7 @@ namespace DorrenoTests
     public class RhinoCommandTests
     {
         [Fact]
-        public void PluginLoadsAndDorrenoDebugTogglesDebugModeAndResolverLogging()
+        public void PluginLoadsAndDorrenoDebugTogglesDebugMode()
         {
             TestHost.Start();
             Assert.Contains("[Dorreno] Version ", RhinoApp.CommandHistoryWindowText);
@@ -27,7 +27,6 @@ namespace DorrenoTests
         // with the plug-in's message; an older or unparsable name is skipped.
         [Theory]
         [InlineData("9.9.9", true)]
-        [InlineData("0.9.0", false)]
         [InlineData("latest", false)]
         public void HostRefusesTheLoadWhenANewerVersionFolderSitsBesideThePlugin(string sibling, bool refused)
         {

@@ -365,7 +365,7 @@ namespace Dorreno.Grasshopper
                                     foreach (var mesh in itemResult.Meshes)
                                     {
                                         // The grid offset is applied after the unit scaling in
-                                        // ConvertPrimitiveToRhinoMesh, so the 1200 spacing is in
+                                        // ProcessPrimitive, so the 1200 spacing is in
                                         // document units, not metres.
                                         mesh?.Transform(gridTransform);
                                     }

@@ -149,7 +149,7 @@ namespace Dorreno.Rhino.Utils
         /// <summary>
         /// Returns how many millimetres make one document unit, with unlisted units treated as
         /// metres. The conversion actually applied to meshes is worked out separately in
-        /// ConvertPrimitiveToRhinoMesh.
+        /// ProcessPrimitive, after the node transform.
         /// </summary>
         private static double GetDocScale(RhinoDoc doc)
         {
