@@ -5,6 +5,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Dorreno.Grasshopper;
@@ -88,6 +92,9 @@ namespace DorrenoTests
 
         static string Url(string file) => SiteFixture.Url + "/files/" + file;
 
+        /// <summary>A URL on a listener that takes the request and never answers, so its download stays pending.</summary>
+        static string Pending(TcpListener silent, string file) { silent.Start(); return $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/{file}"; }
+
         [Fact]
         public void DorrenoFetchesTheSchemaRebuildsItsParametersAndRunsOnceTheKeyIsSet()
         {
@@ -116,7 +123,8 @@ namespace DorrenoTests
         {
             SetKey("test-key-1234");
             var dorreno = Add(new DorreNoComponent());
-            Wire(dorreno, "ID", Panel("sum"));
+            var id = Panel("sum");
+            Wire(dorreno, "ID", id);
             Until(() => dorreno.Params.Input.Any(p => p.Name == "x"), dorreno);
             Wire(dorreno, "x", Panel("1"), Panel("2.5"));
             Wire(dorreno, "y", Panel("abc"));
@@ -143,9 +151,14 @@ namespace DorrenoTests
             Until(() => Values(Out(copy, "sum")).SequenceEqual(new[] { "15" }), copy);
             Assert.EndsWith($" of instance {instance}", Messages(copy, GH_RuntimeMessageLevel.Remark).Single());
 
+            var shown = Panel("");
+            Change(() => shown.AddSource(Out(dorreno, "sum")));
             TestHost.Type("ComponentMenu Dorreno \"Load New Dorreno\"");
             Assert.Equal("ID", Assert.Single(dorreno.Params.Input).Name);
             Assert.Empty(dorreno.Params.Output);
+            // The parameters it dropped keep no wires to the rest of the document.
+            Assert.Empty(TestHost.OnUi(() => id.Recipients.ToList()));
+            Assert.Equal(0, shown.SourceCount);
         }
 
         /// <summary>Stands for the web service's answer: sets what GH_Component_HTTPAsync sets when a response arrives.</summary>
@@ -277,6 +290,19 @@ namespace DorrenoTests
             Change(() => In(grid, "URLs").RemoveSource(tall));
             Assert.Equal(new[] { paths[1] }, Values(Out(grid, "Image Paths")));
             Assert.False(File.Exists(paths[0]));
+
+            // An image that can't be saved (a folder holds its file name) is shown with a warning
+            // and downloaded once, not again on every solve.
+            Png("unsaved.png", 2, 2, Color.Green);
+            string unsaved = Url("unsaved.png");
+            string hash = string.Concat(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(unsaved)).Select(b => b.ToString("x2")));
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(paths[1]), hash + ".png"));
+            Wire(grid, "URLs", Panel(unsaved));
+            string warning = "Image displayed but failed to save to disk: " + unsaved;
+            Until(() => grid.RuntimeMessages(GH_RuntimeMessageLevel.Warning).Contains(warning), grid);
+            Thread.Sleep(1000);
+            Assert.Contains(warning, Messages(grid, GH_RuntimeMessageLevel.Warning));
+            lock (SiteFixture.Log) Assert.Single(Regex.Matches(SiteFixture.Log.ToString(), "GET /files/unsaved.png "));
         }
 
         [Fact]
@@ -287,8 +313,14 @@ namespace DorrenoTests
             var projected = Add(new ApplyCameraProjectedTexture());
             Wire(glbs, "URLs", Panel(Url("node_transform.glb")));
             Wire(projected, "Mesh", Out(glbs, "Meshes"));
-            Wire(projected, "Image URL", Panel(Url("texture.png")));
+            // A download still pending when the URL changes gives way to the new URL's.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            Wire(projected, "Image URL", Panel(Pending(silent, "never.png")));
+            Until(() => projected.Message == "Requesting...", projected);
+            var textureUrl = Panel(Url("texture.png"));
+            Change(() => { In(projected, "Image URL").RemoveAllSources(); In(projected, "Image URL").AddSource(textureUrl); });
             Until(() => Values(Out(projected, "Material")).Length == 1, projected);
+            silent.Stop();
 
             var (input, mesh, material) = TestHost.OnUi(() => (((GH_Mesh)Out(glbs, "Meshes").VolatileData.AllData(true).Single()).Value,
                 ((GH_Mesh)Out(projected, "Mesh").VolatileData.AllData(true).Single()).Value, ((GH_Material)Out(projected, "Material").VolatileData.AllData(true).Single()).Value));
@@ -304,7 +336,12 @@ namespace DorrenoTests
             using (var image = new Bitmap(texture)) Assert.Equal(Color.Orange.ToArgb(), image.GetPixel(1, 1).ToArgb());
 
             string baked = TestHost.Type("ComponentMenu ProjTex \"Bake\"");
-            Assert.Contains($"Baked mesh (3 vertices, 1 faces) \"\", material \"ProjectedTexture_{Path.GetFileNameWithoutExtension(texture)}\" with texture {texture}", baked);
+            string bakedTexture = Path.Combine(Path.GetTempPath(), "GrasshopperBakedProjectedTextures", Path.GetFileName(texture));
+            Assert.Contains($"Baked mesh (3 vertices, 1 faces) \"\", material \"ProjectedTexture_{Path.GetFileNameWithoutExtension(texture)}\" with texture {bakedTexture}", baked);
+            // The baked material keeps its texture when the component drops its own file.
+            Change(() => In(projected, "Image URL").RemoveAllSources());
+            Assert.False(File.Exists(texture));
+            Assert.True(File.Exists(bakedTexture));
         }
 
         [Fact]
@@ -328,8 +365,14 @@ namespace DorrenoTests
         public void LoadGlbsGivesMeshesAndMaterialsPerUrlOnAGridInMillimetresAndBakesThemWithTheirMaterials()
         {
             var glbs = Add(new GlbLoaderComponent());
-            Wire(glbs, "URLs", Panel(Url("node_transform.glb")), Panel(Url("two_meshes.glb")));
+            // A download still pending when the URLs change leaves the new batch alone.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            Wire(glbs, "URLs", Panel(Pending(silent, "never.glb")));
+            Until(() => glbs.Message?.StartsWith("Working") == true, glbs);
+            var (first, second) = (Panel(Url("node_transform.glb")), Panel(Url("two_meshes.glb")));
+            Change(() => { In(glbs, "URLs").RemoveAllSources(); In(glbs, "URLs").AddSource(first); In(glbs, "URLs").AddSource(second); });
             Until(() => glbs.Message == "Done", glbs);
+            silent.Stop();
             var (meshes, materials) = TestHost.OnUi(() => (Out(glbs, "Meshes").VolatileData, Out(glbs, "Materials").VolatileData));
             Assert.Equal(new[] { "{0}:1", "{1}:2" }, meshes.Paths.Select(p => p + ":" + meshes.get_Branch(p).Count));
             Assert.Equal(new[] { "{0}:2", "{1}:3" }, materials.Paths.Select(p => p + ":" + materials.get_Branch(p).Count)); // the file's and a default
@@ -362,9 +405,10 @@ namespace DorrenoTests
             Assert.Contains("Baked mesh (3 vertices, 1 faces) \"Tri\", material \"two_meshes_Red", baked);
         }
 
-        // Issue 7: a node translated by (1, 2, 3) m holding a vertex at its origin lands at (1, -3, 2) m.
+        // Issue 7: a node translated by (1, 2, 3) m holding a vertex at its origin lands at (1, -3, 2) m,
+        // and in a metre document loaded after that, at (1, -3, 2) again.
         [Fact]
-        public void LoadGlbsPlacesANodeTranslatedGlbInCentimetres()
+        public void LoadGlbsPlacesANodeTranslatedGlbInCentimetresAndThenInMetres()
         {
             var doc = RhinoDoc.ActiveDoc;
             var units = doc.ModelUnitSystem;
@@ -376,6 +420,13 @@ namespace DorrenoTests
                 Until(() => glbs.Message == "Done", glbs);
                 var moved = TestHost.OnUi(() => ((GH_Mesh)Out(glbs, "Meshes").VolatileData.AllData(true).Single()).Value);
                 Assert.Contains(moved.Vertices, v => Math.Abs(v.X - 100) < 1e-3 && Math.Abs(v.Y + 300) < 1e-3 && Math.Abs(v.Z - 200) < 1e-3);
+
+                doc.ModelUnitSystem = UnitSystem.Meters;
+                var again = Panel(Url("node_transform.glb?again"));
+                Change(() => { In(glbs, "URLs").RemoveAllSources(); In(glbs, "URLs").AddSource(again); });
+                Until(() => glbs.Message == "Done", glbs);
+                moved = TestHost.OnUi(() => ((GH_Mesh)Out(glbs, "Meshes").VolatileData.AllData(true).Single()).Value);
+                Assert.Contains(moved.Vertices, v => Math.Abs(v.X - 1) < 1e-6 && Math.Abs(v.Y + 3) < 1e-6 && Math.Abs(v.Z - 2) < 1e-6);
             }
             finally { doc.ModelUnitSystem = units; }
         }

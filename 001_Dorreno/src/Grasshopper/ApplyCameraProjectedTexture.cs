@@ -68,10 +68,12 @@ namespace Dorreno.Grasshopper
         {
             get
             {
-                // Each access decodes a new Bitmap from the embedded resource bytes.
+                // Each access decodes a new Bitmap from the embedded resource bytes. The copy keeps
+                // its own pixels, so it outlives the stream it was decoded from.
                 using (var stream = new MemoryStream(Properties.Resources.ProjectIcon))
+                using (var decoded = new Bitmap(stream))
                 {
-                    return new Bitmap(stream);
+                    return new Bitmap(decoded);
                 }
             }
         }
@@ -122,10 +124,11 @@ namespace Dorreno.Grasshopper
                 // Reset state on any relevant input change
                 RhinoApp.WriteLine($"ProjectedTexture: Input change detected (Mesh: {meshChanged}, URL: {urlChanged}, Cleared: {inputMeshBecameNull}). Resetting.");
                 // Cancel before clearing so the pending continuation sees the token as cancelled
-                // and reports Canceled instead of storing bytes for an old URL.
+                // and leaves the state alone instead of storing bytes for an old URL.
                 _cts?.Cancel(); // Cancel any ongoing download
                 _cts?.Dispose();
                 _cts = null;
+                bool hadOutputs = _outputMesh != null || _outputMaterial != null;
                 // This deletes the temp texture file as well as dropping the cached mesh and
                 // material.
                 ClearResultsAndFiles(clearMesh: true); // Clear previous outputs
@@ -142,10 +145,10 @@ namespace Dorreno.Grasshopper
                 // Don't solve yet if mesh is null
                 if (inputMeshBecameNull || currentMesh == null || !currentMesh.IsValid) {
                      AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Input mesh is missing or invalid.");
-                     // Asks for a reset pass only if outputs existed. Otherwise the solve is
-                     // expired with nothing to clear.
-                     _shouldExpire = (_outputMesh != null || _outputMaterial != null); // Expire only if something was cleared
-                     ExpireSolution(true);
+                     // Asks for a reset pass only if outputs existed, scheduled after this solution
+                     // because a component must not expire itself while it is being solved.
+                     _shouldExpire = hadOutputs; // Expire only if something was cleared
+                     if (_shouldExpire) OnPingDocument()?.ScheduleSolution(1, d => ExpireSolution(false));
                      return;
                 }
                 _shouldExpire = true; // Expire now to restart async process if needed
@@ -213,8 +216,11 @@ namespace Dorreno.Grasshopper
 
                 // Timeout in milliseconds: 30000 ms = 30 s.
                 int timeout = 30000; // 30 seconds
-                GETBytesAsync(_lastProcessedImageUrl, null, timeout, _cts.Token)
-                   .ContinueWith(task => ProcessDownloadResult(task, _cts.Token), TaskScheduler.Default);
+                // The continuation gets this request's own token: by the time it runs, an input
+                // change may have cancelled and replaced _cts.
+                var token = _cts.Token;
+                GETBytesAsync(_lastProcessedImageUrl, null, timeout, token)
+                   .ContinueWith(task => ProcessDownloadResult(task, token), TaskScheduler.Default);
 
                 // No material is output until the downloaded bytes have been turned into a
                 // DisplayMaterial on a later pass.
@@ -336,10 +342,14 @@ namespace Dorreno.Grasshopper
         /// </summary>
         private void ProcessDownloadResult(Task<byte[]> task, CancellationToken token)
         {
+            // A cancel comes from an input change or a removal, which has already reset the state
+            // and may have started a newer download that owns it now, so a cancelled download
+            // leaves it alone.
+            if (token.IsCancellationRequested) return;
             try
             {
-                // Checked before the task status, so a cancellation requested through the token is
-                // always reported as Canceled, even if the task also faulted.
+                // Checked before the task status, so a cancellation requested through the token
+                // since the check above is reported as Canceled, even if the task also faulted.
                 if (token.IsCancellationRequested)
                 {
                      _resultInfo = "Download canceled.";
@@ -546,7 +556,8 @@ namespace Dorreno.Grasshopper
                 _resultInfo = $"File system error creating material image: {ioEx.Message}";
                 RhinoApp.WriteLine($"ProjectedTexture IO Error creating material: {ioEx.GetType().Name} - {ioEx.Message}");
                 if (!string.IsNullOrEmpty(fullTempPath)) RhinoApp.WriteLine($" ---> Failed path was: {fullTempPath}");
-                // The temp file is left on disk in this branch. Only the stored path is cleared.
+                // A partly written file is removed too, since no path to it is kept.
+                if (!string.IsNullOrEmpty(fullTempPath) && File.Exists(fullTempPath)) { try { File.Delete(fullTempPath); } catch { /* ignore */ } }
                 _tempTextureFile = null; // Ensure path cleared on error
                 return null;
             } catch (Exception ex) {
@@ -638,8 +649,7 @@ namespace Dorreno.Grasshopper
         public override void RemovedFromDocument(GH_Document document)
         {
             RhinoApp.WriteLine("ProjectedTexture: Component removed. Cleaning up...");
-            // Cancelling lets the pending continuation finish as Canceled. The UI-thread expire it
-            // schedules still runs afterwards.
+            // Cancelling makes the pending continuation leave the cleared state alone.
             _cts?.Cancel();
             _cts?.Dispose();
             _cts = null;
@@ -705,8 +715,13 @@ namespace Dorreno.Grasshopper
                 bakedMaterial.Shine = RhinoMath.Clamp(_outputMaterial.Shine * (255.0 / 100.0), 0, 255);
                 bakedMaterial.Transparency = _outputMaterial.Transparency;
 
+                // The component deletes its temp file when an input changes or it is removed, so
+                // the baked material gets a copy of its own.
+                string bakedTextureFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "GrasshopperBakedProjectedTextures", System.IO.Path.GetFileName(_tempTextureFile));
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(bakedTextureFile));
+                File.Copy(_tempTextureFile, bakedTextureFile, true);
                 // Add the texture bitmap file path *BEFORE* adding to doc
-                if (!bakedMaterial.SetBitmapTexture(_tempTextureFile)) {
+                if (!bakedMaterial.SetBitmapTexture(bakedTextureFile)) {
                     RhinoApp.WriteLine("ProjectedTexture Bake Warning: Failed to set texture '" + System.IO.Path.GetFileName(_tempTextureFile) + "' on baked material '" + bakedMaterial.Name + "'.");
                 } else {
                     materialIndex = doc.Materials.Add(bakedMaterial);

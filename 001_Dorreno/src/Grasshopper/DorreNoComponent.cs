@@ -322,6 +322,8 @@ namespace Dorreno.Grasshopper
             _dorreno_instance_id = null;
             _parametersUpdated = false;
 
+            // The removed parameters are unwired first, so no other component keeps a wire to them.
+            foreach (var input in Params.Input) input.RemoveAllSources();
             Params.Input.Clear();
 
             var param = new Param_String
@@ -333,6 +335,7 @@ namespace Dorreno.Grasshopper
             };
             Params.RegisterInputParam(param);
 
+            foreach (var output in Params.Output) foreach (var recipient in output.Recipients.ToList()) recipient.RemoveSource(output);
             Params.Output.Clear();
             Params.OnParametersChanged();
             ExpireSolution(true);
@@ -796,9 +799,11 @@ namespace Dorreno.Grasshopper
         {
             get
             {
+                // The copy keeps its own pixels, so it outlives the stream it was decoded from.
                 using (var ms = new MemoryStream(Resources.DorrenoIcon))
+                using (var decoded = new System.Drawing.Bitmap(ms))
                 {
-                    return new System.Drawing.Bitmap(ms);
+                    return new System.Drawing.Bitmap(decoded);
                 }
             }
         }

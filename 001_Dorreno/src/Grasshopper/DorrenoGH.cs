@@ -63,9 +63,11 @@ namespace Dorreno.Grasshopper
         {
             get
             {
+                // The copy keeps its own pixels, so it outlives the stream it was decoded from.
                 using (var ms = new System.IO.MemoryStream(Dorreno.Grasshopper.Properties.Resources.CameraIcon))
+                using (var decoded = new System.Drawing.Bitmap(ms))
                 {
-                    return new System.Drawing.Bitmap(ms);
+                    return new System.Drawing.Bitmap(decoded);
                 }
             }
         }

@@ -71,9 +71,11 @@ namespace Dorreno.Grasshopper
             {
                 try
                 {
+                    // The copy keeps its own pixels, so it outlives the stream it was decoded from.
                     using (var ms = new MemoryStream(Properties.Resources.GLBIcon))
+                    using (var decoded = new System.Drawing.Bitmap(ms))
                     {
-                        return new System.Drawing.Bitmap(ms);
+                        return new System.Drawing.Bitmap(decoded);
                     }
                 }
                 catch
@@ -138,14 +140,15 @@ namespace Dorreno.Grasshopper
                 _aggregatedInfo = new StringBuilder();
                 Rhino.RhinoApp.WriteLine(Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true));
                 // glTF coordinates are in metres, and this factor scales them into document units.
-                // For example, in a millimetre document 1 m becomes 1000. Units not listed keep
-                // the current factor.
+                // For example, in a millimetre document 1 m becomes 1000. Units not listed count
+                // as metres.
                 switch (Rhino.RhinoDoc.ActiveDoc.GetUnitSystemName(true, true, true, true))
                 {
                     case "cm": _docScale = 100; break;
                     case "mm": _docScale = 1000; break;
                     case "in": _docScale = 39.3701; break;
                     case "ft": _docScale = 3.280841666667; break;
+                    default: _docScale = 1; break;
                 }
 
                 if (!_inputUrlsSnapshot.Any())
@@ -304,17 +307,24 @@ namespace Dorreno.Grasshopper
                     string authTokenOpt = null;
 
                     var downloadTask = this.GETBytesAsync(_currentlyProcessingUrl, authTokenOpt, downloadTimeoutMs, _cts.Token);
-                    // The URL and folder are copied into locals because the continuation runs
-                    // later on another thread, after the fields may have been cleared or moved on.
+                    // The URL, its place in the input, the folder, the token and the batch's queue
+                    // are copied into locals because the continuation runs later on another
+                    // thread, after the fields may have been cleared or moved on.
                     string urlForTask = _currentlyProcessingUrl;
+                    int urlIndexForTask = _processedUrlCountForPath;
                     string tempDirForTask = _tempDirectoryForCurrentGltf;
+                    CancellationToken tokenForTask = _cts.Token;
+                    Queue<string> queueForTask = _urlProcessingQueue;
 
                     // This runs on a thread-pool thread. Runtime messages and ExpireSolution are
                     // marshalled to the UI thread, while the result lists are appended here
                     // directly.
                     downloadTask.ContinueWith(delegate (Task<byte[]> task) {
                         ModelProcessingOutput itemResult;
-                        var tokenForContinuation = _cts.Token;
+                        var tokenForContinuation = tokenForTask;
+                        // An input change cancelled this download and started a new batch, which
+                        // owns the fields now, so the old download leaves them alone.
+                        if (queueForTask != _urlProcessingQueue) return;
                         itemResult = new ModelProcessingOutput { OutcomeState = RequestState.Error };
 
                         try
@@ -350,8 +360,9 @@ namespace Dorreno.Grasshopper
                             // Apply grid translation if the operation was successful and we have meshes
                             if (itemResult.OutcomeState == RequestState.Done && itemResult.Meshes != null && itemResult.Meshes.Any())
                             {
-                                // Get the original index from the input URLs snapshot, which should be stable.
-                                int originalUrlIndex = _inputUrlsSnapshot.IndexOf(urlForTask);
+                                // The URL's own place in the input snapshot, so a URL given twice
+                                // gets two grid cells.
+                                int originalUrlIndex = urlIndexForTask;
 
                                 if (originalUrlIndex != -1)
                                 {
@@ -688,8 +699,11 @@ namespace Dorreno.Grasshopper
             {
                 var imageData = gltfImage.Content;
                 if (imageData.IsEmpty) return null;
+                // The saved bitmap is a copy with its own pixels: GDI+ may need a decoded image's
+                // source stream until it is saved, and the stream is disposed here.
                 using (var ms = new MemoryStream(imageData.Content.ToArray()))
-                    rhinoBitmap = new Bitmap(ms);
+                using (var decoded = new Bitmap(ms))
+                    rhinoBitmap = new Bitmap(decoded);
 
                 if (rhinoBitmap == null) throw new Exception("Bitmap null.");
                 bitmapsForThisGltf.Add(rhinoBitmap);

@@ -23,17 +23,18 @@ namespace Dorreno.Grasshopper
         private bool _disposedValue;
         private string _tempImageDirectory; // Store the path to the temp directory
 
-        // Store bitmaps per URL
-        internal Dictionary<string, Bitmap> _componentBitmaps = new Dictionary<string, Bitmap>();
+        // Store bitmaps per URL. The per-URL dictionaries ignore case, as the input's dedupe and
+        // diff do.
+        internal Dictionary<string, Bitmap> _componentBitmaps = new Dictionary<string, Bitmap>(StringComparer.OrdinalIgnoreCase);
         // Store cancellation tokens per URL
-        public Dictionary<string, CancellationTokenSource> _activeCts = new Dictionary<string, CancellationTokenSource>();
+        public Dictionary<string, CancellationTokenSource> _activeCts = new Dictionary<string, CancellationTokenSource>(StringComparer.OrdinalIgnoreCase);
         // Store state per URL
-        public Dictionary<string, RequestState> _urlStates = new Dictionary<string, RequestState>();
+        public Dictionary<string, RequestState> _urlStates = new Dictionary<string, RequestState>(StringComparer.OrdinalIgnoreCase);
         // Track the order of URLs processed
         public List<string> _processedUrls = new List<string>();
         private List<string> _lastInvalidFormatMessages = new List<string>(); // To store messages about invalid URL formats
         // Store paths of successfully saved images
-        internal Dictionary<string, string> _savedImagePaths = new Dictionary<string, string>();
+        internal Dictionary<string, string> _savedImagePaths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public SimpleImageDownloaderComponent()
           : base("Image Preview Grid", "Images",
@@ -91,9 +92,11 @@ namespace Dorreno.Grasshopper
         {
             get
             {
+                // The copy keeps its own pixels, so it outlives the stream it was decoded from.
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream(Dorreno.Grasshopper.Properties.Resources.ImageIcon))
+                using (var decoded = new System.Drawing.Bitmap(ms))
                 {
-                    return new System.Drawing.Bitmap(ms);
+                    return new System.Drawing.Bitmap(decoded);
                 }
             }
         }
@@ -277,8 +280,9 @@ namespace Dorreno.Grasshopper
             // --- Identify URLs needing retry ---
             List<string> urlsToRetry = new List<string>();
             // A kept URL is restarted only if it has no state, or if it is Done but its bitmap is
-            // gone or its file is missing while a temp folder exists. URLs in the Error state stay
-            // failed until they leave the input and come back.
+            // gone (a saved file that vanished drops the bitmap too). A failed save keeps the
+            // bitmap and is not retried. URLs in the Error state stay failed until they leave the
+            // input and come back.
             foreach (string url in urlsToKeep)
             {
                 // Don't retry if already active
@@ -292,10 +296,9 @@ namespace Dorreno.Grasshopper
                     RequestState prevState;
                     if (_urlStates.TryGetValue(url, out prevState))
                     {
-                        // If Done but data/file missing, retry
+                        // If Done but data missing, retry
                         if (prevState == RequestState.Done &&
-                                 (!_componentBitmaps.ContainsKey(url) || 
-                                  (!string.IsNullOrEmpty(_tempImageDirectory) && !_savedImagePaths.ContainsKey(url))))
+                                 !_componentBitmaps.ContainsKey(url))
                         {
                             urlsToRetry.Add(url);
                         }
@@ -344,6 +347,11 @@ namespace Dorreno.Grasshopper
                     {
                         RhinoApp.InvokeOnUiThread(new Action(() =>
                         {
+                            // Dispose has dropped every record; nothing is left to update.
+                            if (_disposedValue) return;
+                            // A URL removed and added again has a newer download, which owns the
+                            // entry, its state and its file.
+                            if (_activeCts.TryGetValue(url, out CancellationTokenSource newerCts) && newerCts.Token != token) return;
                             // A result is discarded if its source is gone from _activeCts or was
                             // cancelled, which happens when the URL was removed or restarted
                             // before this download finished. Checking both the captured token and
@@ -461,8 +469,9 @@ namespace Dorreno.Grasshopper
                                         // Log saving error, but don't set the overall component state to error.
                                         // The image bitmap is still cached and displayed.
                                         RhinoApp.WriteLine($"Error saving image {url} to {filePath}: {saveEx.Message}");
-                                        // If saving fails, the URL stays Done without a path. The
-                                        // next solve sees the missing path and downloads it again.
+                                        // If saving fails, the URL stays Done without a path and
+                                        // keeps its bitmap, so it is shown with a warning and not
+                                        // downloaded again.
                                         _savedImagePaths.Remove(url); // Ensure old path is removed if save fails
                                     }
                                 }
@@ -506,7 +515,7 @@ namespace Dorreno.Grasshopper
             List<GH_String> outputPaths = new List<GH_String>();
             // Output holds only URLs that are Done and have a file on disk, in input order, so its
             // indices need not line up with the input list. Entries whose file has vanished are
-            // dropped here, and the next pass restarts that URL.
+            // dropped here with their bitmap, and the next pass restarts that URL.
             if (!string.IsNullOrEmpty(_tempImageDirectory))
             {
                 // Iterate based on processed URLs to maintain order correspondence
@@ -529,6 +538,7 @@ namespace Dorreno.Grasshopper
                             // File got deleted somehow, remove from tracking
                             RhinoApp.WriteLine($"Warning: Image file for {url} (path: {savedPath}) not found during output. Removing stale record.");
                             _savedImagePaths.Remove(url);
+                            if (_componentBitmaps.TryGetValue(url, out Bitmap staleBitmap)) { _componentBitmaps.Remove(url); staleBitmap?.Dispose(); }
                         }
                     } 
                     // Only paths of successfully saved images are output.

@@ -64,10 +64,11 @@ namespace Dorreno.Grasshopper
             get
             {
                 using (var ms = new System.IO.MemoryStream(Resources.UploadIcon))
+                using (var decoded = new System.Drawing.Bitmap(ms))
                 {
-                    // The stream is disposed right after this line, but GDI+ may need the source
-                    // stream for the bitmap's lifetime.
-                    return new System.Drawing.Bitmap(ms);
+                    // GDI+ may need the source stream for a decoded bitmap's lifetime, so a copy
+                    // with its own pixels is returned and the stream can be disposed.
+                    return new System.Drawing.Bitmap(decoded);
                 }
             }
         }
