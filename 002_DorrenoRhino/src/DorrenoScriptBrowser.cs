@@ -402,9 +402,9 @@ namespace Dorreno.Rhino
 
             var columns = CalculateColumns(width);
             var icon = LoadTileIcon();
-            // A new Font is created on every paint.
-            var labelFont = new Font(SystemFont.Bold, 10);
-            var subtitleFont = new Font(SystemFont.Default, 8);
+            // A new Font is created on every paint and disposed when the paint ends.
+            using var labelFont = new Font(SystemFont.Bold, 10);
+            using var subtitleFont = new Font(SystemFont.Default, 8);
             var subtitleColor = dark ? Color.FromArgb(140, 140, 155, 255) : Color.FromArgb(130, 130, 145, 255);
 
             if (toolPanelSections.Count == 0)
@@ -688,9 +688,11 @@ namespace Dorreno.Rhino
             // Fallback: strip timestamp suffix from folder name (e.g., "My Workflow_20251222_175325" -> "My Workflow")
             var folderName = Path.GetFileName(folderPath);
             var lastUnderscore = folderName.LastIndexOf('_');
+            // A "_yyyyMMdd_HHmmss" suffix is cut whole, so "My Workflow_20251222_175325" gives "My
+            // Workflow"; otherwise only the last underscore is cut.
+            if (System.Text.RegularExpressions.Regex.IsMatch(folderName, @"_\d{8}_\d{6}$")) lastUnderscore = folderName.Length - 16;
             // The check is > 0, not ≥ 0, so a name that starts with its only underscore, such as
-            // "_tmp", is kept whole. Only the last underscore is cut, so "My
-            // Workflow_20251222_175325" gives "My Workflow_20251222".
+            // "_tmp", is kept whole.
             if (lastUnderscore > 0)
             {
                 return folderName.Substring(0, lastUnderscore);

@@ -1654,12 +1654,12 @@ namespace Dorreno.Rhino
         private static void FinalizeScriptComponent(IGH_Component comp, JArray inputSpecs)
         {
             // Runs the component's own script-sync method, if it exists, before type hints are
-            // applied. Any failure is ignored.
+            // applied. Any failure is ignored. Without an inputs array the hints stay as they are.
             SyncParametersToScript(comp);
 
             foreach (var param in comp.Params.Input)
             {
-                if (!IsScriptSourceParam(param))
+                if (inputSpecs != null && !IsScriptSourceParam(param))
                 {
                     ApplyInputHint(param, inputSpecs);
                 }

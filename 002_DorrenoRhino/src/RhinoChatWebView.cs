@@ -496,6 +496,10 @@ namespace Dorreno.Rhino
                     webView.Url = new Uri(SITE_URL + "/dashboard");
                     webView.DocumentLoaded += OnDocumentLoaded;
                     webView.DocumentTitleChanged += OnWebViewTitleChanged;
+                    // The clipboard permission belonged to the old view; the new one asks again.
+                    _clipboardPermissionRegistered = false;
+                    _nativeControlObject = null;
+                    GrantClipboardPermissionIfAvailable(webView.ControlObject);
 
                     var openScriptsButton = new Button
                     {
@@ -1617,6 +1621,7 @@ namespace Dorreno.Rhino
             catch (Exception ex)
             {
                 RhinoApp.WriteLine("Error exporting SVG: " + ex.Message);
+                SendErrorToJS("svgExport", ex.Message);
             }
         }
 
@@ -2407,6 +2412,11 @@ namespace Dorreno.Rhino
             try
             {
                 RhinoDoc.EndOpenDocument -= OnEndOpenDocument;
+
+                // Deferred bridge requests still waiting for Rhino would run against the
+                // released web view.
+                foreach (var timer in _pendingWaits) timer.Stop();
+                _pendingWaits.Clear();
 
                 if (_hookedWindow != null)
                 {

@@ -170,7 +170,7 @@ namespace DorrenoTests
 
             var updated = Api(new { action = "createPythonScriptComponents", components = new[] { new { id = py, code = "a = x + 100" } } })["created"][0];
             Assert.Equal(new[] { "code" }, updated["changed"].Values<string>());
-            Assert.Equal(new[] { 102.6 }, Output(py, "a").Values<double>()); // inputs not given again fall back to the object hint
+            Assert.Equal(new[] { 103.0 }, Output(py, "a").Values<double>()); // inputs not given again keep their hints: int still rounds 2.6 to 3
             Assert.Contains("a = x + 100", Find<RhinoCodePluginGH.Components.Python3Component>(py).Code);
         }
 

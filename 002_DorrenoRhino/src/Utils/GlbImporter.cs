@@ -156,7 +156,7 @@ namespace Dorreno.Rhino.Utils
             var units = doc.ModelUnitSystem;
             if (units == UnitSystem.Centimeters)
             {
-                return 100.0;
+                return 10.0;
             }
             if (units == UnitSystem.Meters)
             {
@@ -562,12 +562,13 @@ namespace Dorreno.Rhino.Utils
                 // 2. Load Image from Content Bytes
                 var content = image.Content;
                 Bitmap bmp;
-                // The bytes are copied into a fresh stream before decoding. The stream is disposed
-                // once the Bitmap has been constructed, and the Bitmap is only used for the
-                // immediate PNG save below.
+                // The bytes are copied into a fresh stream before decoding. GDI+ may need a
+                // decoded image's stream until it is saved, so the Bitmap kept for the PNG save
+                // below is a copy with its own pixels, and the stream is then disposed.
                 using (var ms = new MemoryStream(content.Content.ToArray()))
+                using (var decoded = new Bitmap(ms))
                 {
-                    bmp = new Bitmap(ms);
+                    bmp = new Bitmap(decoded);
                 }
 
                 // Every decoded bitmap is tracked so that ParseGlbData can dispose it in its
