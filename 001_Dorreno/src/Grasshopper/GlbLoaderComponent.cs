@@ -322,9 +322,6 @@ namespace Dorreno.Grasshopper
                     downloadTask.ContinueWith(delegate (Task<byte[]> task) {
                         ModelProcessingOutput itemResult;
                         var tokenForContinuation = tokenForTask;
-                        // An input change cancelled this download and started a new batch, which
-                        // owns the fields now, so the old download leaves them alone.
-                        if (queueForTask != _urlProcessingQueue) return;
                         itemResult = new ModelProcessingOutput { OutcomeState = RequestState.Error };
 
                         try
@@ -356,6 +353,10 @@ namespace Dorreno.Grasshopper
                                 itemResult = ProcessDownloadedBytes(glbData, tokenForContinuation, tempDirForTask);
                                 // itemResult.OutcomeState is set to Done, Error or Canceled within ProcessDownloadedBytes.
                             }
+
+                            // An input change cancelled this download and started a new batch,
+                            // which owns the fields now, so the old download only frees its bitmaps.
+                            if (queueForTask != _urlProcessingQueue) { itemResult.LoadedBitmapsForThisGltf?.ForEach(b => b.Dispose()); return; }
 
                             // Apply grid translation if the operation was successful and we have meshes
                             if (itemResult.OutcomeState == RequestState.Done && itemResult.Meshes != null && itemResult.Meshes.Any())
@@ -424,27 +425,31 @@ namespace Dorreno.Grasshopper
                         finally
                         {
                             // The finally always advances the counter, frees the bitmaps and picks
-                            // the next state, so the batch cannot stall on an exception.
-                            _processedUrlCountForPath++;
-                            DisposeAndClearBitmapsForCurrentGltf();
-                            _currentlyProcessingUrl = null;
-
-                            if (!tokenForContinuation.IsCancellationRequested)
+                            // the next state, so the batch cannot stall on an exception. A new
+                            // batch that replaced this one owns the fields and is left alone.
+                            if (queueForTask == _urlProcessingQueue)
                             {
-                                // With URLs left the state returns to Off, so the next solve
-                                // dequeues one. With none left the batch is Done.
-                                _currentState = _urlProcessingQueue.Any() ? RequestState.Off : RequestState.Done;
-                            }
-                            else
-                            {
-                                // After a cancel the remaining URLs are dropped rather than
-                                // processed.
-                                _currentState = RequestState.Canceled;
-                                _urlProcessingQueue.Clear();
-                            }
+                                _processedUrlCountForPath++;
+                                DisposeAndClearBitmapsForCurrentGltf();
+                                _currentlyProcessingUrl = null;
 
-                            _shouldExpire = true;
-                            Rhino.RhinoApp.InvokeOnUiThread(new Action(() => ExpireSolution(true)));
+                                if (!tokenForContinuation.IsCancellationRequested)
+                                {
+                                    // With URLs left the state returns to Off, so the next solve
+                                    // dequeues one. With none left the batch is Done.
+                                    _currentState = _urlProcessingQueue.Any() ? RequestState.Off : RequestState.Done;
+                                }
+                                else
+                                {
+                                    // After a removal cancelled the download, the remaining
+                                    // URLs are dropped rather than processed.
+                                    _currentState = RequestState.Canceled;
+                                    _urlProcessingQueue.Clear();
+                                }
+
+                                _shouldExpire = true;
+                                Rhino.RhinoApp.InvokeOnUiThread(new Action(() => ExpireSolution(true)));
+                            }
                         }
                     }, TaskScheduler.Default);
                 }
