@@ -322,6 +322,7 @@ namespace Dorreno.Grasshopper
                     downloadTask.ContinueWith(delegate (Task<byte[]> task) {
                         ModelProcessingOutput itemResult;
                         var tokenForContinuation = tokenForTask;
+                        bool replaced = false;
                         itemResult = new ModelProcessingOutput { OutcomeState = RequestState.Error };
 
                         try
@@ -356,7 +357,9 @@ namespace Dorreno.Grasshopper
 
                             // An input change cancelled this download and started a new batch,
                             // which owns the fields now, so the old download only frees its bitmaps.
-                            if (queueForTask != _urlProcessingQueue) { itemResult.LoadedBitmapsForThisGltf?.ForEach(b => b.Dispose()); return; }
+                            // It is asked on the UI thread, where that change runs to its end.
+                            if (tokenForContinuation.IsCancellationRequested) Rhino.RhinoApp.InvokeOnUiThread(new Action(() => replaced = queueForTask != _urlProcessingQueue));
+                            if (replaced) { itemResult.LoadedBitmapsForThisGltf?.ForEach(b => b.Dispose()); return; }
 
                             // Apply grid translation if the operation was successful and we have meshes
                             if (itemResult.OutcomeState == RequestState.Done && itemResult.Meshes != null && itemResult.Meshes.Any())
@@ -427,7 +430,7 @@ namespace Dorreno.Grasshopper
                             // The finally always advances the counter, frees the bitmaps and picks
                             // the next state, so the batch cannot stall on an exception. A new
                             // batch that replaced this one owns the fields and is left alone.
-                            if (queueForTask == _urlProcessingQueue)
+                            if (!replaced)
                             {
                                 _processedUrlCountForPath++;
                                 DisposeAndClearBitmapsForCurrentGltf();
