@@ -280,9 +280,9 @@ namespace Dorreno.Grasshopper
             // --- Identify URLs needing retry ---
             List<string> urlsToRetry = new List<string>();
             // A kept URL is restarted only if it has no state, or if it is Done but its bitmap is
-            // gone (a saved file that vanished drops the bitmap too). A failed save keeps the
-            // bitmap and is not retried. URLs in the Error state stay failed until they leave the
-            // input and come back.
+            // gone; a saved file that vanished drops the URL's record, so it has no state. A
+            // failed save keeps the bitmap and is not retried. URLs in the Error state stay failed
+            // until they leave the input and come back.
             foreach (string url in urlsToKeep)
             {
                 // Don't retry if already active
@@ -515,7 +515,7 @@ namespace Dorreno.Grasshopper
             List<GH_String> outputPaths = new List<GH_String>();
             // Output holds only URLs that are Done and have a file on disk, in input order, so its
             // indices need not line up with the input list. Entries whose file has vanished are
-            // dropped here with their bitmap, and the next pass restarts that URL.
+            // dropped here with their record, and the next pass restarts that URL.
             if (!string.IsNullOrEmpty(_tempImageDirectory))
             {
                 // Iterate based on processed URLs to maintain order correspondence
@@ -538,7 +538,7 @@ namespace Dorreno.Grasshopper
                             // File got deleted somehow, remove from tracking
                             RhinoApp.WriteLine($"Warning: Image file for {url} (path: {savedPath}) not found during output. Removing stale record.");
                             _savedImagePaths.Remove(url);
-                            if (_componentBitmaps.TryGetValue(url, out Bitmap staleBitmap)) { _componentBitmaps.Remove(url); staleBitmap?.Dispose(); }
+                            RemoveImageDataForUrl(url);
                         }
                     } 
                     // Only paths of successfully saved images are output.
